@@ -1,0 +1,48 @@
+using System.Collections.Concurrent;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text.Json;
+using System.Security.Principal;
+using TeamTunnel.Core;
+
+namespace TeamTunnel.Runtime;
+
+public sealed record TrafficGroup(
+    double UploadBytesPerSecond,
+    double DownloadBytesPerSecond,
+    long UploadedBytes,
+    long DownloadedBytes,
+    bool IsAvailable)
+{
+    /// <summary>
+    /// Only IsAvailable tells this apart from an idle group, which also reports zero rates and
+    /// counts.
+    /// </summary>
+    public static TrafficGroup Unavailable { get; } = new(0, 0, 0, 0, false);
+}
+
+public sealed record TrafficTotals(
+    long DirectUploadedBytes,
+    long DirectDownloadedBytes,
+    long ProxyUploadedBytes,
+    long ProxyDownloadedBytes)
+{
+    /// <summary>
+    /// One shared instance is enough: record properties are init-only, so "with" makes a copy
+    /// instead of changing it.
+    /// </summary>
+    public static TrafficTotals Zero { get; } = new(0, 0, 0, 0);
+}
+
+public sealed record TrafficHistorySnapshot(
+    TrafficTotals Lifetime,
+    TrafficTotals Month,
+    string MonthKey,
+    DateTimeOffset TrackingStartedAt,
+    bool IsAvailable);
+
+internal sealed record RoutedTrafficCounters(
+    TrafficCounters Direct,
+    TrafficCounters Proxy);
+
+internal sealed record TrafficCounters(long UploadedBytes, long DownloadedBytes);
