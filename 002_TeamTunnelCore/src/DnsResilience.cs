@@ -88,7 +88,7 @@ internal static class DnsResilience
         rules.Add(backup);
     }
 
-    private static JsonObject Server(string tag, string address, string name, string detour) => new()
+    internal static JsonObject Server(string tag, string address, string name, string detour) => new()
     {
         ["type"] = "https", ["tag"] = tag, ["server"] = address, ["server_port"] = 443,
         ["path"] = "/dns-query",
