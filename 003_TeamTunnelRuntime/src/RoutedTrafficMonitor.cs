@@ -70,18 +70,18 @@ namespace TeamTunnel.Runtime
                 UploadBytesPerSecond = 0,
                 DownloadBytesPerSecond = 0,
                 IsAvailable = false,
-            };
-            value.Direct = snapshot.Direct with
-            {
-                UploadBytesPerSecond = 0,
-                DownloadBytesPerSecond = 0,
-                IsAvailable = false,
-            };
-            value.Proxy = snapshot.Proxy with
-            {
-                UploadBytesPerSecond = 0,
-                DownloadBytesPerSecond = 0,
-                IsAvailable = false,
+                Direct = snapshot.Direct with
+                {
+                    UploadBytesPerSecond = 0,
+                    DownloadBytesPerSecond = 0,
+                    IsAvailable = false,
+                },
+                Proxy = snapshot.Proxy with
+                {
+                    UploadBytesPerSecond = 0,
+                    DownloadBytesPerSecond = 0,
+                    IsAvailable = false,
+                },
             };
             return snapshot = value;
         }
