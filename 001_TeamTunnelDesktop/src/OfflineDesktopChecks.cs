@@ -41,7 +41,7 @@ internal static class OfflineDesktopChecks
             "[123 10.0s] connection: open connection to 192.168.31.119:7680 using outbound/direct[direct]: dial tcp 192.168.31.119:7680: i/o timeout";
         Require(!LogPresentation.ShouldShowError(singleTimeout), "A single direct connection timeout must not become a global failure.");
         Require(!LogPresentation.Clean(singleTimeout).Contains('\x1b'), "ANSI colors remain in feedback.");
-        Require(LogPresentation.Clean("before\x1b]8;;https://example.invalid\x07label\x1b]8;;\x07after") == "beforelabelafter",
+        Require(LogPresentation.Clean("before\x1b]8;;https://example.invalid\x07label\x1b]8;;\u0007after") == "beforelabelafter",
             "ANSI hyperlink controls remain in feedback.");
         Require(LogPresentation.ShouldShowError("FATAL connection: open connection to 192.168.31.119:7680 using outbound/direct[direct]: i/o timeout"),
             "Fatal errors must always remain visible.");
@@ -123,7 +123,7 @@ internal static class OfflineDesktopChecks
         }
         passed.Add("Exact screenshot wsasend abort and narrowly identified socket closes remain diagnostics; proxy dial timeout bursts surface but direct LAN probes do not. Fatal, startup, authorization, TLS and unknown errors stay visible; ANSI and multiline handling remain safe.");
 
-        var window = new MainWindow(previewMode: true, trayAvailable: false, enrollPreview: false);
+        var window = new MainWindow(previewMode: true, expandedPreview: false, connectOnStartup: false);
         // A zero handle means WPF never created the HWND. Constructing the window object alone is
         // allowed; showing it is not.
         Require(new System.Windows.Interop.WindowInteropHelper(window).Handle == IntPtr.Zero, "Preview must not create a native window.");
@@ -310,7 +310,7 @@ internal static class OfflineDesktopChecks
 
         // This is a separate window, so the traffic checks do not depend on state changed by the
         // close and exit checks above.
-        var trafficWindow = new MainWindow(previewMode: true, trayAvailable: true, enrollPreview: false);
+        var trafficWindow = new MainWindow(previewMode: true, expandedPreview: false, connectOnStartup: false);
         var traffic = new TrafficHistorySnapshot(
             new TrafficTotals(5L * 1024 * 1024, 6L * 1024 * 1024, 7L * 1024 * 1024, 8L * 1024 * 1024),
             new TrafficTotals(1L * 1024 * 1024, 2L * 1024 * 1024, 3L * 1024 * 1024, 4L * 1024 * 1024),
