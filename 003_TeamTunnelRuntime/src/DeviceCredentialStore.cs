@@ -28,9 +28,8 @@ public sealed class DeviceCredentialStore(string workingDirectory)
     {
         if (!File.Exists(idPath))
             PrivateFile.WriteAtomically(idPath, System.Text.Encoding.UTF8.GetBytes(Guid.NewGuid().ToString("D")), replace: false);
-        var id = File.ReadAllText(idPath);
-        if (!Guid.TryParseExact(id, "D", out var guid) || guid.ToString("D") != id)
-            throw new InvalidDataException("设备标识文件已损坏。");
-        return id;
+        // The same check as the history store's, so a kept id always names a history.
+        try { return TrafficHistoryStore.CanonicalGuid(File.ReadAllText(idPath), "deviceId"); }
+        catch (ArgumentException) { throw new InvalidDataException("设备标识文件已损坏。"); }
     }
 }

@@ -142,7 +142,7 @@ public sealed partial class TrafficHistoryStore
         return now.ToOffset(MonthOffset).ToString("yyyy-MM", CultureInfo.InvariantCulture);
     }
 
-    private static string CanonicalGuid(string value, string name)
+    internal static string CanonicalGuid(string value, string name)
     {
         if (!Guid.TryParseExact(value, "D", out var guid) ||
             guid == Guid.Empty ||
