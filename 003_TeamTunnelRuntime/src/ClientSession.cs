@@ -63,6 +63,8 @@ public sealed class ClientSession : IAsyncDisposable
     public async Task StartAsync(RoutingProfile profile, string password, CancellationToken cancellationToken)
     {
         if (IsRunning) throw new InvalidOperationException("连接已在运行。");
+        // A run that ended by itself still holds its monitor and process; one connection has one monitor.
+        await StopAsync().ConfigureAwait(false);
         var statsPort = FreeLoopbackPort();
         var config = SingBoxConfig.Build(profile, password, statsPort);
         PrivateFile.WriteAtomically(ConfigPath, Encoding.UTF8.GetBytes(config.ToJsonString()), replace: true);
@@ -85,8 +87,8 @@ public sealed class ClientSession : IAsyncDisposable
         {
             if (!await WaitForStatsAsync(core, statsPort, cancellationToken).ConfigureAwait(false))
             {
-                // An early exit leaves IsRunning false; its last log lines are delivered first.
-                await core.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
+                // Exited or still running without the port: stopping leaves IsRunning false, its last log lines delivered.
+                await StopAsync().ConfigureAwait(false);
                 return;
             }
         }

@@ -1,5 +1,6 @@
 // Stand-in for the team service (invite codes, device sign-in and node access), for tries and tests only; not the real service.
-// Start: dotnet run --project stubs/team-service -- --urls http://127.0.0.1:PORT FILE (sample: team.sample.json)
+// Start: dotnet run --project stubs/team-service -- --urls http://127.0.0.1:PORT FILE (sample: team.sample.json;
+// dotnet run starts in this folder, so a relative FILE is read from here)
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;

@@ -83,6 +83,22 @@ public class ClientSessionTests
     }
 
     [Fact]
+    public async Task CoreThatNeverOpensItsStatsPortIsStoppedAfterTheWait()
+    {
+        using var directory = new TempDirectory();
+        // The session runs "CORE run -c ...": with /bin/sh as the core, "run" is a script that prints and keeps running.
+        File.WriteAllText(Path.Combine(directory.Path, "run"), "echo started\nexec sleep 60\n");
+        var session = new ClientSession(directory.Path, "/bin/sh");
+        var logs = new ConcurrentQueue<string>();
+        session.LogReceived += logs.Enqueue;
+        var start = session.StartAsync(CoreTests.Profile("a"), "secret", default);
+        Assert.Same(start, await Task.WhenAny(start, Task.Delay(TimeSpan.FromSeconds(25))));
+        await start;
+        Assert.False(session.IsRunning);
+        Assert.Contains("started", logs);
+    }
+
+    [Fact]
     public void ProfileRoundTripsAndDamagedFileThrowsAndStays()
     {
         using var directory = new TempDirectory();
