@@ -162,7 +162,7 @@ public sealed class ClientSession : IAsyncDisposable
         TrafficUpdated?.Invoke(snapshot with { History = recorded });
     }
 
-    private static int FreeLoopbackPort()
+    internal static int FreeLoopbackPort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

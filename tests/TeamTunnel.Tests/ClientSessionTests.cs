@@ -12,15 +12,6 @@ public class ClientSessionTests
 {
     private static string StandInCore => StubProcess.Dll("sing-box")[..^4] + (OperatingSystem.IsWindows() ? ".exe" : "");
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     [Fact]
     public async Task StartRunsTheCoreRelaysAndCountsThenStops()
     {
@@ -31,7 +22,7 @@ public class ClientSessionTests
         session.LogReceived += logs.Enqueue;
         session.StateChanged += () => Interlocked.Increment(ref stateChanges);
         var profile = CoreTests.Profile("a");
-        profile.ProxyPort = FreePort();
+        profile.ProxyPort = ClientSession.FreeLoopbackPort();
         await session.StartAsync(profile, "secret", default);
         Assert.True(session.IsRunning);
         Assert.Contains(logs, line => line.StartsWith("INFO") && line.Contains("started"));
