@@ -48,7 +48,7 @@ public partial class App : Application
                 {
                     throw new ArgumentException("--render-preview 需要一个绝对 PNG 文件路径。");
                 }
-                var previewWindow = new MainWindow(true, e.Args[0] == "--render-preview-expanded", false);
+                var previewWindow = new MainWindow(true, e.Args[0] == "--render-preview-expanded", false, e.Args[0] == "--render-preview-uninstalled");
                 var element = (FrameworkElement)previewWindow.Content!;
                 // The content is detached and laid out on its own at 480 wide. The window's
                 // resources are copied so resource lookups still resolve.
@@ -111,9 +111,14 @@ public partial class App : Application
         }
     }
 
-    private void RequestExit()
+    private async void RequestExit()
     {
-        _ = ExitApplicationAsync();
+        // A failed exit is shown instead of lost; the next request starts a new attempt.
+        try { await ExitApplicationAsync(); }
+        catch (Exception exception)
+        {
+            MessageBox.Show("退出未完成：" + exception.Message, "TeamTunnel", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private async Task ExitApplicationAsync()
@@ -121,11 +126,13 @@ public partial class App : Application
         // Every exit request shares one pending task, so clicks from both the tray and the window
         // run the close sequence only once.
         var pending = _exitTask ??= ExitApplicationCoreAsync();
-        // When the window refuses to exit, the task is cleared so a later request can try again.
-        // It is only cleared if no newer attempt has replaced it.
-        if (!await pending && ReferenceEquals(_exitTask, pending))
+        // When the window refuses to exit or the attempt throws, the task is cleared so a later
+        // request can try again. It is only cleared if no newer attempt has replaced it.
+        var exited = false;
+        try { exited = await pending; }
+        finally
         {
-            _exitTask = null;
+            if (!exited && ReferenceEquals(_exitTask, pending)) _exitTask = null;
         }
     }
 

@@ -22,6 +22,7 @@ public partial class MainWindow : Window
     private TrafficSnapshot _traffic = new(0, 0, 0, 0, false);
     private readonly bool _previewMode;
     private readonly bool _previewRunning;
+    private readonly bool _previewUninstalled;
     private readonly bool _connectOnStartup;
     private bool _busy, _closing, _allowClose, _populating, _trayAvailable, _wasRunning;
     private Action<string>? _setTrayStatus;
@@ -37,17 +38,18 @@ public partial class MainWindow : Window
     private readonly Stopwatch _logClock = Stopwatch.StartNew();
     public event Action? ExitRequested;
 
-    public MainWindow(bool previewMode = false, bool expandedPreview = false, bool connectOnStartup = false)
+    public MainWindow(bool previewMode = false, bool expandedPreview = false, bool connectOnStartup = false, bool uninstalledPreview = false)
     {
         _previewMode = previewMode;
         _previewRunning = previewMode && expandedPreview;
+        _previewUninstalled = previewMode && uninstalledPreview;
         // A preview never connects on startup, even if asked to.
         _connectOnStartup = !previewMode && connectOnStartup;
         InitializeComponent();
         if (previewMode)
         {
             PopulateProfile(new RoutingProfile());
-            if (expandedPreview) { var exit = new ExitNode { Id = "preview", Name = "台北", Address = "203.0.113.1" }; _access = new DeviceAccess("preview", "预览设备", "", [new NodeAccess(exit, "")], "preview"); ApplyAccessNodes(_access); _accessStatus = "预览 · 不会连接网络"; }
+            if (expandedPreview || uninstalledPreview) { var exit = new ExitNode { Id = "preview", Name = "台北", Address = "203.0.113.1" }; _access = new DeviceAccess("preview", "预览设备", "", [new NodeAccess(exit, "")], "preview"); ApplyAccessNodes(_access); _accessStatus = "预览 · 不会连接网络"; }
             UpdateState(); return;
         }
         FitHeightToWorkArea(SystemParameters.WorkArea.Height);
@@ -114,7 +116,7 @@ public partial class MainWindow : Window
     }
 
     private bool IsRunning => _previewMode ? _previewRunning : _session?.IsRunning == true;
-    private bool IsCoreInstalled => _previewMode || (_session is not null && File.Exists(_session.CorePath));
+    private bool IsCoreInstalled => _previewMode ? !_previewUninstalled : (_session is not null && File.Exists(_session.CorePath));
     internal static string BundledCorePath => Path.Combine(AppContext.BaseDirectory, "runtime", "sing-box.exe");
 
     private void PopulateProfile(RoutingProfile profile)
@@ -571,12 +573,13 @@ public partial class MainWindow : Window
 
     internal async Task<bool> ExitAsync()
     {
-        // Every caller shares one exit attempt. A failed attempt clears the cached task, but only
-        // if no newer attempt replaced it, so a retry runs the whole shutdown again instead of
-        // getting the old false.
+        // Every caller shares one exit attempt. A failed or throwing attempt clears the cached task,
+        // but only if no newer attempt replaced it, so a retry runs the whole shutdown again
+        // instead of getting the old false or exception.
         var pending = _exitTask ??= ExitCoreAsync();
-        var exited = await pending;
-        if (!exited && _exitTask == pending) _exitTask = null;
+        var exited = false;
+        try { exited = await pending; }
+        finally { if (!exited && _exitTask == pending) _exitTask = null; }
         return exited;
     }
 
