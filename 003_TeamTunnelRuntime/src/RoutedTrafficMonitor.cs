@@ -8,6 +8,7 @@ namespace TeamTunnel.Runtime
     {
         private TrafficSnapshot snapshot = TrafficSnapshot.Unavailable;
         private TimeSpan? previousTime;
+        private RoutedTrafficCounters lastRead = new(new(0, 0), new(0, 0));
 
         /// <summary>
         /// Turns cumulative totals into rates between successive successful reads. The first read
@@ -15,8 +16,14 @@ namespace TeamTunnel.Runtime
         /// </summary>
         internal TrafficSnapshot Update(RoutedTrafficCounters counters, TimeSpan sinceStart)
         {
-            // A total going backwards, or a clock that does not advance, cannot yield a rate. The
-            // sample is reported unavailable and previousTime is left unchanged.
+            // A core that restarted counts again from zero, so its counters are added onto the
+            // totals so far instead of reading as totals going backwards.
+            RoutedTrafficCounters read = counters;
+            counters = new(
+                read.Direct.Rebase(lastRead.Direct, snapshot.Direct.UploadedBytes, snapshot.Direct.DownloadedBytes),
+                read.Proxy.Rebase(lastRead.Proxy, snapshot.Proxy.UploadedBytes, snapshot.Proxy.DownloadedBytes));
+            // A total still going backwards, or a clock that does not advance, cannot yield a
+            // rate. The sample is reported unavailable and previousTime is left unchanged.
             if (counters.Direct.UploadedBytes < snapshot.Direct.UploadedBytes ||
                 counters.Direct.DownloadedBytes < snapshot.Direct.DownloadedBytes ||
                 counters.Proxy.UploadedBytes < snapshot.Proxy.UploadedBytes ||
@@ -56,6 +63,7 @@ namespace TeamTunnel.Runtime
                 HasCategories = true,
             };
             previousTime = sinceStart;
+            lastRead = read;
             return snapshot;
         }
 

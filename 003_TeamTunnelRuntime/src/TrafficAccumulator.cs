@@ -4,9 +4,14 @@ internal sealed class TrafficAccumulator
 {
     private TimeSpan? previousTime;
     private TrafficSnapshot snapshot = TrafficSnapshot.Unavailable;
+    private TrafficCounters lastRead = new(0, 0);
 
     internal TrafficSnapshot Update(TrafficCounters counters, TimeSpan sinceStart)
     {
+        // A core that restarted counts again from zero, so its counters are added onto the totals
+        // so far.
+        var read = counters;
+        counters = read.Rebase(lastRead, snapshot.UploadedBytes, snapshot.DownloadedBytes);
         // Totals may only grow and time must move strictly forward; otherwise the deltas below
         // would be negative or divide by zero, so the sample is rejected.
         if (counters.UploadedBytes < snapshot.UploadedBytes ||
@@ -27,6 +32,7 @@ internal sealed class TrafficAccumulator
             counters.DownloadedBytes,
             IsAvailable: true);
         previousTime = sinceStart;
+        lastRead = read;
         return snapshot;
     }
 

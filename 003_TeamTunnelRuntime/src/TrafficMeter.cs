@@ -45,4 +45,13 @@ internal sealed record RoutedTrafficCounters(
     TrafficCounters Direct,
     TrafficCounters Proxy);
 
-internal sealed record TrafficCounters(long UploadedBytes, long DownloadedBytes);
+internal sealed record TrafficCounters(long UploadedBytes, long DownloadedBytes)
+{
+    /// <summary>
+    /// The totals so far plus what was counted since the last read. A counter below its last read
+    /// started again from zero, so all of it is new.
+    /// </summary>
+    internal TrafficCounters Rebase(TrafficCounters last, long uploadedSoFar, long downloadedSoFar) => new(
+        uploadedSoFar + (UploadedBytes < last.UploadedBytes ? UploadedBytes : UploadedBytes - last.UploadedBytes),
+        downloadedSoFar + (DownloadedBytes < last.DownloadedBytes ? DownloadedBytes : DownloadedBytes - last.DownloadedBytes));
+}

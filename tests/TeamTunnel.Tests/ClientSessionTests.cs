@@ -137,8 +137,9 @@ public class ClientSessionTests
         Assert.Equal((2000d, 1000d, 50d), (second.Direct.UploadBytesPerSecond, second.Proxy.UploadBytesPerSecond, second.DownloadBytesPerSecond));
         var missing = accumulator.Unavailable();
         Assert.Equal((false, false, 0d, 7000L, 5000L), (missing.IsAvailable, missing.Direct.IsAvailable, missing.UploadBytesPerSecond, missing.UploadedBytes, missing.Direct.UploadedBytes));
-        // A counter going backwards is no reading; the rate later measures from the last good one.
-        Assert.False(accumulator.Update(new(new(10, 100), new(2000, 0)), TimeSpan.FromSeconds(4)).IsAvailable);
-        Assert.Equal(500d, accumulator.Update(new(new(6000, 100), new(2000, 0)), TimeSpan.FromSeconds(5)).Direct.UploadBytesPerSecond);
+        // A restarted core counts from zero again: its bytes add to the totals, measured from the last good read.
+        var restarted = accumulator.Update(new(new(1000, 0), new(0, 0)), TimeSpan.FromSeconds(4));
+        Assert.Equal((true, 1000d, 6000L, 100L, 2000L), (restarted.IsAvailable, restarted.Direct.UploadBytesPerSecond, restarted.Direct.UploadedBytes, restarted.Direct.DownloadedBytes, restarted.Proxy.UploadedBytes));
+        Assert.Equal(500d, accumulator.Update(new(new(1500, 0), new(0, 0)), TimeSpan.FromSeconds(5)).Direct.UploadBytesPerSecond);
     }
 }
