@@ -35,7 +35,7 @@ internal static class DnsResilience
             if (copy["action"]?.GetValue<string>() == "route"
                 && copy["outbound"]?.GetValue<string>() == "direct"
                 && (copy.ContainsKey("domain") || copy.ContainsKey("domain_regex") || copy.ContainsKey("rule_set"))
-                && !(copy["rule_set"] is JsonArray resources && resources.Any(value =>
+                && !(copy["rule_set"] is JsonArray ruleSets && ruleSets.Any(value =>
                     value?.GetValue<string>() == "cn-addresses")))
             {
                 // Domain-policy direct traffic must not escape through a

@@ -129,8 +129,8 @@ public sealed class ClientSession : IAsyncDisposable
     /// <summary>True once the stats port accepts a connection; false when the core exits first or never opens it.</summary>
     private static async Task<bool> WaitForStatsAsync(Process core, int port, CancellationToken cancellationToken)
     {
-        var deadline = Stopwatch.StartNew();
-        while (!core.HasExited && deadline.Elapsed < StartupWait)
+        var waited = Stopwatch.StartNew();
+        while (!core.HasExited && waited.Elapsed < StartupWait)
         {
             using var probe = new TcpClient();
             try

@@ -20,7 +20,7 @@ internal static class TrafficPortOwner
         if (!OperatingSystem.IsWindows())
             throw new PlatformNotSupportedException();
         var size = 0;
-        const uint notBuffered = 122; // ERROR_INSUFFICIENT_BUFFER
+        const uint insufficientBuffer = 122; // ERROR_INSUFFICIENT_BUFFER
         // The first call passes no buffer only to learn the size, and is expected to fail with
         // ERROR_INSUFFICIENT_BUFFER.
         var probe = GetExtendedTcpTable(
@@ -31,7 +31,7 @@ internal static class TrafficPortOwner
             TableClass.OwnerPidListener,
             0);
         // The size must hold at least the count field and stay at or below 4 MiB.
-        if (probe != notBuffered || size < 4 || size > 4_194_304)
+        if (probe != insufficientBuffer || size < 4 || size > 4_194_304)
             throw new IOException("无法核对本地统计接口的所属进程。");
         var buffer = Marshal.AllocHGlobal(size);
         try
