@@ -36,7 +36,7 @@ internal static class DnsResilience
                 && copy["outbound"]?.GetValue<string>() == "direct"
                 && (copy.ContainsKey("domain") || copy.ContainsKey("domain_regex") || copy.ContainsKey("rule_set"))
                 && !(copy["rule_set"] is JsonArray ruleSets && ruleSets.Any(value =>
-                    value?.GetValue<string>() == "cn-addresses")))
+                    value?.GetValue<string>() == BuiltInRuleCatalog.AddressTag)))
             {
                 // Domain-policy direct traffic must not escape through a
                 // system DNS result that disagrees with this profile.

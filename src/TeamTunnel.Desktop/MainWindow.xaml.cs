@@ -19,7 +19,7 @@ public partial class MainWindow : Window
     private RoutingProfile _profile = new();
     private DeviceAccess? _access;
     private string _accessStatus = "尚未激活";
-    private TrafficSnapshot _traffic = new(0, 0, 0, 0, false);
+    private TrafficSnapshot _traffic = TrafficSnapshot.Unavailable;
     private readonly bool _previewMode;
     private readonly bool _previewRunning;
     private readonly bool _previewUninstalled;

@@ -144,7 +144,7 @@ namespace TeamTunnel.Runtime
             // Accepts exactly one uncompressed frame whose big-endian length prefix covers the
             // rest. For example, 17 bytes need a prefix of 12. Trailing or short data is rejected.
             if (bytes.Length is < 5 or > MaximumResponseBytes || bytes[0] != 0 ||
-                (int)BinaryPrimitives.ReadUInt32BigEndian(bytes.Slice(1, 4)) != bytes.Length - 5)
+                BinaryPrimitives.ReadUInt32BigEndian(bytes.Slice(1, 4)) != bytes.Length - 5)
             {
                 throw InvalidResponse();
             }
@@ -268,9 +268,9 @@ namespace TeamTunnel.Runtime
                 if (wire == 2) { Bytes(); return; }
                 // Wire type 1 is fixed 64-bit and 5 is fixed 32-bit. Group and unknown wire types
                 // are rejected.
-                long skip = wire switch { 1 => 8, 5 => 4, _ => throw InvalidResponse() };
+                int skip = wire switch { 1 => 8, 5 => 4, _ => throw InvalidResponse() };
                 if (remaining.Length < skip) throw InvalidResponse();
-                remaining = remaining[(int)skip..];
+                remaining = remaining[skip..];
             }
         }
     }

@@ -73,7 +73,7 @@ namespace TeamTunnel.Runtime
         /// </summary>
         internal TrafficSnapshot Unavailable()
         {
-            TrafficSnapshot value = snapshot with
+            return snapshot = snapshot with
             {
                 UploadBytesPerSecond = 0,
                 DownloadBytesPerSecond = 0,
@@ -91,7 +91,6 @@ namespace TeamTunnel.Runtime
                     IsAvailable = false,
                 },
             };
-            return snapshot = value;
         }
 
         private static TrafficGroup Group(

@@ -1,10 +1,3 @@
-using System.Collections.Concurrent;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Text.Json;
-using System.Security.Principal;
-using TeamTunnel.Core;
-
 namespace TeamTunnel.Runtime;
 
 public sealed record TrafficGroup(
